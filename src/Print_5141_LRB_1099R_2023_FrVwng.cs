@@ -1,0 +1,229 @@
+using FireFormInterfaces;
+using FireFormInterfaces.Forms2023;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using FireFormData.Forms2023;
+
+namespace LanviLor.Forms2023
+{
+    /// <summary>
+    /// Attributes declare the form type, tax year and template file name. The embedded template is
+    /// loaded by RESOURCE_NAME below.
+    /// </summary>
+    [FormType("1099-R")]
+    [FormYear(2023)]
+    [Print("5141_LRB-1099R-2023-FrVwng.pdf")]
+    public class Print_5141_LRB_1099R_2023_FrVwng : IPrint
+    {
+        /// <summary>
+        /// This must match the embedded resource name exactly, because GetManifestResourceStream
+        /// returns null when the name is not found.
+        /// </summary>
+        public const string RESOURCE_NAME = "42bdfa1c-33f8-45eb-a250-f4049646276a";
+        /// <summary>
+        /// With one form per page, both layouts give one page per recipient, and "#" field names
+        /// get the suffix 1.
+        /// </summary>
+        public const int FORMS_PER_PAGE = 1;
+
+        public List<I_1099_R> ExtractOperableItems(List<object> objects)
+        {
+            Type type = typeof(I_1099_R);
+            // Keeps I_1099_R objects in input order and drops the others silently. A null element
+            // throws on GetType.
+            List<I_1099_R> myUncheckedObjects = objects.Where(q => type.IsAssignableFrom(q.GetType()))  
+                                                        .Select(q => (I_1099_R)q).ToList();
+ 
+            return myUncheckedObjects;
+        }
+
+        public Stream PrintToPDF(List<object> forms, PrintParameters parameters)
+        {
+            List<I_1099_R> formsToPrint = ExtractOperableItems(forms);
+            // This throws before any template work, so no document is made from input without
+            // I_1099_R records.
+            if (formsToPrint.Count==0)
+            {
+                throw (new Exception("No printable forms found"));
+            }
+            // Step #1: Convert the filed data to the standard type.
+            List<List<FieldData>> fieldDatas = new List<List<FieldData>>();
+            foreach (I_1099_R f in formsToPrint)
+            {
+                // Only the concrete _1099_R type works here. Any other I_1099_R implementation
+                // casts to null, and ToFieldData then throws.
+                _1099_R castedForm = f as _1099_R;
+                List<FieldData> fieldData = castedForm.ToFieldData();
+                fieldDatas.Add(fieldData);
+            }
+
+            // Step #2: Load form data
+            List<List<FieldData>> adjustedFormData = FillFormsData(fieldDatas, FORMS_PER_PAGE, parameters.FormKind == PrintParameters.FormKindEnum.SameRecipientPerPage, parameters.DefaultData);
+
+            // Step #3: Load PDF with the size and data
+            Assembly myAssembly = Assembly.GetExecutingAssembly();
+            Stream myStream = myAssembly.GetManifestResourceStream(RESOURCE_NAME);
+
+            // Draft and copy marking apply to the whole document. The copy flag is true only for
+            // the Coppy print type.
+            Generate pdf = new Generate(myStream, parameters.IsDraft, parameters.PrintType == PrintParameters.PrintTypeEnum.Coppy);
+
+            // Each inner list becomes one page, in order.
+            foreach (List<FieldData> fieldData in adjustedFormData)
+            {
+                pdf.ApplyDataToPage(fieldData);
+            }
+
+            // Step #4 Save form to stream.
+            string tempFile = Path.GetTempFileName();
+            pdf.Save(tempFile);
+
+            // Reading the bytes into memory lets the temp file be deleted before returning, and
+            // the caller owns the stream.
+            MemoryStream stream = new MemoryStream(File.ReadAllBytes(tempFile));
+            stream.Position = 0;
+            File.Delete(tempFile);
+            return stream;
+        }
+
+        /// <summary>
+        /// This follows the same steps as PrintToPDF, but the result goes to the printer rather
+        /// than to a stream.
+        /// </summary>
+        public void Print(List<object> forms, PrintParameters parameters)
+        {
+            List<I_1099_R> formsToPrint = ExtractOperableItems(forms);
+            if (formsToPrint.Count == 0)
+            {
+                throw (new Exception("No printable forms found"));
+            }
+
+            // Step #1: Convert the filed data to the standard type.
+            List<List<FieldData>> fieldDatas = new List<List<FieldData>>();
+            foreach (I_1099_R f in formsToPrint)
+            {
+                _1099_R castedForm = f as _1099_R;
+                List<FieldData> fieldData = castedForm.ToFieldData();
+                fieldDatas.Add(fieldData);
+            }
+
+            // Step #2: Load form data
+            List<List<FieldData>> adjustedFormData = FillFormsData(fieldDatas, FORMS_PER_PAGE, parameters.FormKind == PrintParameters.FormKindEnum.SameRecipientPerPage, parameters.DefaultData);
+
+            // Step #3: Load PDF with the size and data
+            Assembly myAssembly = Assembly.GetExecutingAssembly();
+            Stream myStream = myAssembly.GetManifestResourceStream(RESOURCE_NAME);
+
+            Generate pdf = new Generate(myStream, parameters.IsDraft, parameters.PrintType==PrintParameters.PrintTypeEnum.Coppy);
+
+            foreach (List<FieldData> fieldData in adjustedFormData)
+            {
+                pdf.ApplyDataToPage(fieldData);
+            }
+
+            // Step #4 Save form to temp location and print it.
+            List<String> path = pdf.SaveToFiles();
+            // The offsets align the output with preprinted paper.
+            var render = new Render(path, parameters.PrePrintedOffset, parameters.PrePrintedSizeOffset);
+            render.PrintPdf();
+        }
+
+        /// <summary>
+        /// Fills recipient data based on the number of recipient per form and the number of form per page.
+        /// </summary>
+        /// <param name="data">List of recipient data</param>
+        /// <param name="numberOfFormsPerPage">Number of form on a page</param>
+        /// <param name="sameRecipientPerPage">True when need to print the same recipient, otherwise - false.</param>
+        /// <returns>Collection of form/page data</returns>
+        private List<List<FieldData>> FillFormsData(List<List<FieldData>> data, int numberOfFormsPerPage, bool sameRecipientPerPage, List<FieldData> defaultData)
+        {
+            // Each inner list is the field data for one page.
+            List<List<FieldData>> result = new List<List<FieldData>>();
+            // defaultData must not be null, because its Count is read for every recipient.
+            if (sameRecipientPerPage)
+            {
+                foreach (List<FieldData> recipData in data)
+                {
+                    List<FieldData> items = new List<FieldData>();
+                    for (int formNo = 1; formNo <= numberOfFormsPerPage; formNo++)
+                    {
+                        foreach (FieldData f in recipData)
+                        {
+                            // The clone keeps renames off the caller's data. Without it, a
+                            // recipient repeated on one page would collect stacked suffixes such
+                            // as "Name#12".
+                            FieldData field = f.Clone();
+                            // Names with "#" are per-form slots and get the form's position
+                            // appended, e.g. "Payer#" becomes "Payer#1".
+                            if (field.Name.Contains("#"))
+                            {
+                                field.Name = field.Name + formNo;
+                            }
+
+                            items.Add(field);
+                        }
+
+                        if (defaultData.Count > 0)
+                        {
+                            // All defaults are added for each slot, as shared instances rather
+                            // than clones.
+                            items.AddRange(defaultData);
+                        }
+                    }
+                    result.Add(items);
+                }
+            }
+            else 
+            {
+                // formNo is the 1-based position of the next recipient on the current page.
+                int formNo = 1;
+                List<FieldData> constructingData = new List<FieldData>();
+                foreach (List<FieldData> recipData in data)
+                {
+                    foreach (FieldData f in recipData)
+                    {
+                        FieldData field = f.Clone();
+                        if (field.Name.Contains("#"))
+                        {
+                            field.Name = field.Name + formNo;
+                        }
+
+                        constructingData.Add(field);
+                    }
+
+                    if (defaultData.Count > 0)
+                    {
+                        // Only defaults whose name ends with the current position are taken, e.g.
+                        // "Note1" for the first form.
+                        List<FieldData> defaultFields = defaultData.Where(q => q.Name.EndsWith(formNo.ToString()))
+                                                                    .ToList();
+                        constructingData.AddRange(defaultFields);
+                    }
+
+                    // With 2 per page and recipients A, B, C: A gets suffix 1, B gets suffix 2 and
+                    // closes the page, then C starts a new one.
+                    if (formNo >= numberOfFormsPerPage)
+                    {
+                        result.Add(constructingData);
+                        // This is set to 0 because the increment below makes it 1 again.
+                        formNo = 0;
+                        constructingData = new List<FieldData>();
+                    }
+
+                    formNo++;
+                }
+
+                // Keeps a trailing partial page (C above) but never adds an empty one.
+                if(constructingData.Count > 0)
+                {
+                    result.Add(constructingData);
+                }
+            }
+
+            return result;
+        }
+    }
+}
