@@ -66,9 +66,9 @@ namespace LanviLor.Forms2023
             Assembly myAssembly = Assembly.GetExecutingAssembly();
             Stream myStream = myAssembly.GetManifestResourceStream(RESOURCE_NAME);
 
-            // Draft and copy marks are set for the whole document. The copy flag is true only for
-            // the Coppy print type.
-            Generate pdf = new Generate(myStream, parameters.IsDraft, parameters.PrintType == PrintParameters.PrintTypeEnum.Coppy);
+            // Draft marks and printer output are set for the whole document. The third argument is
+            // true only for printer output.
+            Generate pdf = new Generate(myStream, parameters.IsDraft, parameters.PrintType == PrintParameters.PrintTypeEnum.Printer);
 
             // Each inner list becomes one page, in the order built below.
             foreach (List<FieldData> fieldData in adjustedFormData)
@@ -116,7 +116,7 @@ namespace LanviLor.Forms2023
             Assembly myAssembly = Assembly.GetExecutingAssembly();
             Stream myStream = myAssembly.GetManifestResourceStream(RESOURCE_NAME);
 
-            Generate pdf = new Generate(myStream, parameters.IsDraft, parameters.PrintType==PrintParameters.PrintTypeEnum.Coppy);
+            Generate pdf = new Generate(myStream, parameters.IsDraft, parameters.PrintType==PrintParameters.PrintTypeEnum.Printer);
 
             foreach (List<FieldData> fieldData in adjustedFormData)
             {

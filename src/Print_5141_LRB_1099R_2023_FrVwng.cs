@@ -67,9 +67,9 @@ namespace LanviLor.Forms2023
             Assembly myAssembly = Assembly.GetExecutingAssembly();
             Stream myStream = myAssembly.GetManifestResourceStream(RESOURCE_NAME);
 
-            // Draft and copy marking apply to the whole document. The copy flag is true only for
-            // the Coppy print type.
-            Generate pdf = new Generate(myStream, parameters.IsDraft, parameters.PrintType == PrintParameters.PrintTypeEnum.Coppy);
+            // Draft marking and printer output apply to the whole document. The third argument is
+            // true only for printer output.
+            Generate pdf = new Generate(myStream, parameters.IsDraft, parameters.PrintType == PrintParameters.PrintTypeEnum.Printer);
 
             // Each inner list becomes one page, in order.
             foreach (List<FieldData> fieldData in adjustedFormData)
@@ -117,7 +117,7 @@ namespace LanviLor.Forms2023
             Assembly myAssembly = Assembly.GetExecutingAssembly();
             Stream myStream = myAssembly.GetManifestResourceStream(RESOURCE_NAME);
 
-            Generate pdf = new Generate(myStream, parameters.IsDraft, parameters.PrintType==PrintParameters.PrintTypeEnum.Coppy);
+            Generate pdf = new Generate(myStream, parameters.IsDraft, parameters.PrintType==PrintParameters.PrintTypeEnum.Printer);
 
             foreach (List<FieldData> fieldData in adjustedFormData)
             {

@@ -55,12 +55,12 @@ namespace LanviLor.Forms2023
         fieldDataList.Add(fields);
       }
 
-      var fieldData = FillFormsData(fieldDataList, FORMS_PER_PAGE, parameters.FormKind == PrintParameters.FormKindEnum.Copy_for__Beneficiary, parameters.DefaultData);
+      var fieldData = FillFormsData(fieldDataList, FORMS_PER_PAGE, parameters.FormKind == PrintParameters.FormKindEnum.SameRecipientPerPage, parameters.DefaultData);
 
       var thisAssembly = Assembly.GetExecutingAssembly();
       var pdftk = thisAssembly.GetManifestResourceStream(RESOURCE_NAME);
 
-      Generate gen = new Generate(pdftk, parameters.IsDraft, parameters.PrintType == PrintParameters.PrintTypeEnum.ActualPrintout);
+      Generate gen = new Generate(pdftk, parameters.IsDraft, parameters.PrintType == PrintParameters.PrintTypeEnum.Printer);
 
       foreach(var pageData in fieldData)
       {
@@ -95,12 +95,12 @@ namespace LanviLor.Forms2023
         fieldDataList.Add(fields);
       }
 
-      var fieldData = FillFormsData(fieldDataList, FORMS_PER_PAGE, parameters.FormKind == PrintParameters.FormKindEnum.Copy_for__Beneficiary, parameters.DefaultData);
+      var fieldData = FillFormsData(fieldDataList, FORMS_PER_PAGE, parameters.FormKind == PrintParameters.FormKindEnum.SameRecipientPerPage, parameters.DefaultData);
 
       var thisAssembly = Assembly.GetExecutingAssembly();
       var pdftk = thisAssembly.GetManifestResourceStream(RESOURCE_NAME);
 
-      Generate gen = new Generate(pdftk, parameters.IsDraft, parameters.PrintType == PrintParameters.PrintTypeEnum.ActualPrintout);
+      Generate gen = new Generate(pdftk, parameters.IsDraft, parameters.PrintType == PrintParameters.PrintTypeEnum.Printer);
 
       foreach(var pageData in fieldData)
       {
@@ -119,7 +119,7 @@ namespace LanviLor.Forms2023
     private List<List<FieldData>> FillFormsData(List<List<FieldData>> data, int numberOfFormsPerPage, bool sameRecipientPerPage, List<FieldData> defaultData)
     {
       var result = new List<List<FieldData>>();
-      // Beneficiary copy: each form fills every slot of its own page, with all default fields
+      // Same recipient per page: each form fills every slot of its own page, with all default fields
       // added once per slot.
       if (sameRecipientPerPage)
       {

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using WelmeTixInterfaces;
+using FireFormInterfaces;
 using LanviLor;
-using WelmeTixInterfaces.Forms2023;
-using WelmeTixData.Forms2023;
+using FireFormInterfaces.Forms2023;
+using FireFormData.Forms2023;
 
 namespace LanviLor.Forms2023
 {
@@ -56,7 +56,7 @@ namespace LanviLor.Forms2023
                 List<FieldData> data = form.ToFieldData();
                 fieldsToPDF.Add(data);
             }
-            List<List<FieldData>> documents = FillFormsData(fieldsToPDF, FORMS_PER_PAGE, parameters.FormKind == PrintParameters.FormKindEnum.Recipient, parameters.DefaultData);
+            List<List<FieldData>> documents = FillFormsData(fieldsToPDF, FORMS_PER_PAGE, parameters.FormKind == PrintParameters.FormKindEnum.SameRecipientPerPage, parameters.DefaultData);
             Assembly assembly = Assembly.GetExecutingAssembly();
 
             Stream formStream = assembly.GetManifestResourceStream(RESOURCE_NAME);
@@ -92,7 +92,7 @@ namespace LanviLor.Forms2023
                 List<FieldData> data = form.ToFieldData();
                 fieldsToPDF.Add(data);
             }
-            List<List<FieldData>> documents = FillFormsData(fieldsToPDF, FORMS_PER_PAGE, parameters.FormKind == PrintParameters.FormKindEnum.Recipient, parameters.DefaultData);
+            List<List<FieldData>> documents = FillFormsData(fieldsToPDF, FORMS_PER_PAGE, parameters.FormKind == PrintParameters.FormKindEnum.SameRecipientPerPage, parameters.DefaultData);
             Assembly assembly = Assembly.GetExecutingAssembly();
 
             Stream formStream = assembly.GetManifestResourceStream(RESOURCE_NAME);
@@ -116,7 +116,7 @@ namespace LanviLor.Forms2023
         private List<List<FieldData>> FillFormsData(List<List<FieldData>> data, int numberOfFormsPerPage, bool sameRecipientPerPage, List<FieldData> defaultData)
         {
             List<List<FieldData>> docPerPage = new List<List<FieldData>>();
-            // Recipient mode gives every form its own page, with the form copied into both slots.
+            // Same-recipient mode gives every form its own page, with the form copied into both slots.
             if (sameRecipientPerPage)
             {
                 foreach (List<FieldData> d in data)
