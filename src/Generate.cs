@@ -50,6 +50,18 @@ namespace LanviLor
                 content.AddTemplate(writer.GetImportedPage(template, 1), 0, 0);
             }
 
+            // The mark goes under the values, so they stay readable.
+            if (isDraft)
+            {
+                content.SaveState();
+                content.SetGrayFill(0.75f);
+                content.BeginText();
+                content.SetFontAndSize(font, 120);
+                content.ShowTextAligned(Element.ALIGN_CENTER, "DRAFT", pageSize.Width / 2, pageSize.Height / 2, 45);
+                content.EndText();
+                content.RestoreState();
+            }
+
             foreach (FieldData field in data)
             {
                 // Each position is five numbers: page, left, bottom, right, top.
@@ -65,17 +77,8 @@ namespace LanviLor
                 }
             }
 
-            if (isDraft)
-            {
-                content.SaveState();
-                content.SetGrayFill(0.75f);
-                content.BeginText();
-                content.SetFontAndSize(font, 120);
-                content.ShowTextAligned(Element.ALIGN_CENTER, "DRAFT", pageSize.Width / 2, pageSize.Height / 2, 45);
-                content.EndText();
-                content.RestoreState();
-            }
-
+            // A page with nothing written on it is still a page of the output.
+            writer.PageEmpty = false;
             document.Close();
             pages.Add(output.ToArray());
         }
