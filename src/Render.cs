@@ -68,15 +68,10 @@ namespace LanviLor
 
         private static void RunLp(string file)
         {
-            ProcessStartInfo start = new ProcessStartInfo("lp")
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
+            ProcessStartInfo start = new ProcessStartInfo("lp") { RedirectStandardError = true };
             start.ArgumentList.Add(file);
             using (Process lp = Process.Start(start))
             {
-                lp.StandardOutput.ReadToEndAsync();
                 string error = lp.StandardError.ReadToEnd();
                 lp.WaitForExit();
                 if (lp.ExitCode != 0)
