@@ -207,7 +207,8 @@ namespace LanviLor.Forms2023.Tests
 
         private static List<string> PageFiles(int count)
         {
-            Generate generate = new Generate(new MemoryStream(File.ReadAllBytes("../../../../src/Templates/5141_LRB-1099R-2023-Backer.pdf")), false, false);
+            Stream template = typeof(Generate).Assembly.GetManifestResourceStream(Print_5141_LRB_1099R_2023_Backer.RESOURCE_NAME);
+            Generate generate = new Generate(template, false, false);
             for (int i = 0; i < count; i++)
             {
                 generate.ApplyDataToPage(new List<FieldData>());
