@@ -23,10 +23,10 @@ namespace LanviLor.Forms2023
     public List<I_1099_R> ExtractOperableItems(List<object> objects)
     {
       Type type = typeof(I_1099_R);
-      List<I_1099_R> closeOut067Form = (from q in objects
+      List<I_1099_R> forms = (from q in objects
                                 where type.IsAssignableFrom(q.GetType())
                                 select (I_1099_R)q).ToList();
-      return closeOut067Form;
+      return forms;
     }
 
     /// <summary>
@@ -39,16 +39,16 @@ namespace LanviLor.Forms2023
     
     public Stream PrintToPDF(List<object> forms, PrintParameters parameters)
     {
-      var closeOut067Forms = ExtractOperableItems(forms);
+      var printableForms = ExtractOperableItems(forms);
 
       // Throws before the template is opened when no 1099-R is present.
-      if (closeOut067Forms.Count == 0)
+      if (printableForms.Count == 0)
       {
         throw new Exception("No printable forms found");
       }
 
       List<List<FieldData>> fieldDataList = new List<List<FieldData>>();
-      foreach (var r in closeOut067Forms)
+      foreach (var r in printableForms)
       {
         FireFormData.Forms2023._1099_R form1099R = (r as FireFormData.Forms2023._1099_R);
         var fields = form1099R.ToFieldData();
@@ -80,15 +80,15 @@ namespace LanviLor.Forms2023
 
     public void Print(List<object> forms, PrintParameters parameters)
     {
-      var closeOut067Forms = ExtractOperableItems(forms);
+      var printableForms = ExtractOperableItems(forms);
 
-      if (closeOut067Forms.Count == 0)
+      if (printableForms.Count == 0)
       {
         throw new Exception("No printable forms found");
       }
 
       List<List<FieldData>> fieldDataList = new List<List<FieldData>>();
-      foreach (var r in closeOut067Forms)
+      foreach (var r in printableForms)
       {
         FireFormData.Forms2023._1099_R form1099R = (r as FireFormData.Forms2023._1099_R);
         var fields = form1099R.ToFieldData();
