@@ -58,9 +58,9 @@ namespace LanviLor.Forms2023
       var fieldData = FillFormsData(fieldDataList, FORMS_PER_PAGE, parameters.FormKind == PrintParameters.FormKindEnum.SameRecipientPerPage, parameters.DefaultData);
 
       var thisAssembly = Assembly.GetExecutingAssembly();
-      var pdftk = thisAssembly.GetManifestResourceStream(RESOURCE_NAME);
+      var formStream = thisAssembly.GetManifestResourceStream(RESOURCE_NAME);
 
-      Generate gen = new Generate(pdftk, parameters.IsDraft, parameters.PrintType == PrintParameters.PrintTypeEnum.Printer);
+      Generate gen = new Generate(formStream, parameters.IsDraft, parameters.PrintType == PrintParameters.PrintTypeEnum.Printer);
 
       foreach(var pageData in fieldData)
       {
@@ -98,9 +98,9 @@ namespace LanviLor.Forms2023
       var fieldData = FillFormsData(fieldDataList, FORMS_PER_PAGE, parameters.FormKind == PrintParameters.FormKindEnum.SameRecipientPerPage, parameters.DefaultData);
 
       var thisAssembly = Assembly.GetExecutingAssembly();
-      var pdftk = thisAssembly.GetManifestResourceStream(RESOURCE_NAME);
+      var formStream = thisAssembly.GetManifestResourceStream(RESOURCE_NAME);
 
-      Generate gen = new Generate(pdftk, parameters.IsDraft, parameters.PrintType == PrintParameters.PrintTypeEnum.Printer);
+      Generate gen = new Generate(formStream, parameters.IsDraft, parameters.PrintType == PrintParameters.PrintTypeEnum.Printer);
 
       foreach(var pageData in fieldData)
       {
