@@ -55,14 +55,14 @@ namespace LanviLor.Forms2023
         fieldDataList.Add(fields);
       }
 
-      var fieldData = FillFormsData(fieldDataList, FORMS_PER_PAGE, parameters.FormKind == PrintParameters.FormKindEnum.SameRecipientPerPage, parameters.DefaultData);
+      var pages = FillFormsData(fieldDataList, FORMS_PER_PAGE, parameters.FormKind == PrintParameters.FormKindEnum.SameRecipientPerPage, parameters.DefaultData);
 
       var thisAssembly = Assembly.GetExecutingAssembly();
       var formStream = thisAssembly.GetManifestResourceStream(RESOURCE_NAME);
 
       Generate gen = new Generate(formStream, parameters.IsDraft, parameters.PrintType == PrintParameters.PrintTypeEnum.Printer);
 
-      foreach(var pageData in fieldData)
+      foreach(var pageData in pages)
       {
         gen.ApplyDataToPage(pageData);
       }
@@ -95,14 +95,14 @@ namespace LanviLor.Forms2023
         fieldDataList.Add(fields);
       }
 
-      var fieldData = FillFormsData(fieldDataList, FORMS_PER_PAGE, parameters.FormKind == PrintParameters.FormKindEnum.SameRecipientPerPage, parameters.DefaultData);
+      var pages = FillFormsData(fieldDataList, FORMS_PER_PAGE, parameters.FormKind == PrintParameters.FormKindEnum.SameRecipientPerPage, parameters.DefaultData);
 
       var thisAssembly = Assembly.GetExecutingAssembly();
       var formStream = thisAssembly.GetManifestResourceStream(RESOURCE_NAME);
 
       Generate gen = new Generate(formStream, parameters.IsDraft, parameters.PrintType == PrintParameters.PrintTypeEnum.Printer);
 
-      foreach(var pageData in fieldData)
+      foreach(var pageData in pages)
       {
         gen.ApplyDataToPage(pageData);
       }
