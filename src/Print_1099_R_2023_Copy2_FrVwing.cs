@@ -34,10 +34,10 @@ namespace LanviLor.Forms2023
             Type type = typeof(I_1099_R);
             // Filters to I_1099_R while keeping the input order. Other objects are dropped, and a
             // null element throws on GetType.
-            List<I_1099_R> myUncheckedObjects = objects.Where(q => type.IsAssignableFrom(q.GetType()))  
-                                                        .Select(q => (I_1099_R)q).ToList();
+            List<I_1099_R> forms = objects.Where(q => type.IsAssignableFrom(q.GetType()))  
+                                          .Select(q => (I_1099_R)q).ToList();
  
-            return myUncheckedObjects;
+            return forms;
         }
 
         public Stream PrintToPDF(List<object> forms, PrintParameters parameters)

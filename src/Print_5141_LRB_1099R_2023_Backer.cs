@@ -35,10 +35,10 @@ namespace LanviLor.Forms2023
             Type type = typeof(I_1099_R);
             // Keeps only objects implementing I_1099_R, in input order, and drops the rest
             // silently. A null element throws, because GetType is called on it.
-            List<I_1099_R> myUncheckedObjects = objects.Where(q => type.IsAssignableFrom(q.GetType()))
-                                                        .Select(q => (I_1099_R)q).ToList();
+            List<I_1099_R> forms = objects.Where(q => type.IsAssignableFrom(q.GetType()))
+                                          .Select(q => (I_1099_R)q).ToList();
 
-            return myUncheckedObjects;
+            return forms;
         }
 
         public Stream PrintToPDF(List<object> forms, PrintParameters parameters)

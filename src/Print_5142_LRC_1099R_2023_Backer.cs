@@ -35,10 +35,10 @@ namespace LanviLor.Forms2023
             Type type = typeof(I_1099_R);
             // Keeps I_1099_R objects in input order and drops the others without error. A null
             // element throws on GetType.
-            List<I_1099_R> myUncheckedObjects = objects.Where(q => type.IsAssignableFrom(q.GetType()))
-                                                        .Select(q => (I_1099_R)q).ToList();
+            List<I_1099_R> forms = objects.Where(q => type.IsAssignableFrom(q.GetType()))
+                                          .Select(q => (I_1099_R)q).ToList();
 
-            return myUncheckedObjects;
+            return forms;
         }
 
         public Stream PrintToPDF(List<object> forms, PrintParameters parameters)
